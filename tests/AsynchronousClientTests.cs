@@ -1,0 +1,51 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Instalador_de_Certificados.Tests
+{
+    public class AsynchronousClientTests
+    {
+        [Fact]
+        public void envia_una_trama_y_recibe_la_respuesta_que_termina_en_4()
+        {
+            TcpListener equipo = new TcpListener(IPAddress.Loopback, 0);
+            equipo.Start();
+            try
+            {
+                AsynchronousClient cliente = new AsynchronousClient();
+                Assert.True(cliente.StartClient(((IPEndPoint)equipo.LocalEndpoint).Port, "127.0.0.1"));
+                using (Socket conexion = equipo.AcceptSocket())
+                {
+                    conexion.ReceiveTimeout = 5000;
+                    byte[] trama = { 2, (byte)'N', (byte)'0', (byte)'1', (byte)'0', (byte)'0', (byte)'0', (byte)'1', (byte)'0', (byte)'1', 4 };
+                    cliente.Send(cliente.client, trama);
+                    byte[] leido = new byte[trama.Length];
+                    int total = 0;
+                    while (total < leido.Length)
+                        total += conexion.Receive(leido, total, leido.Length - total, SocketFlags.None);
+                    Assert.Equal(trama, leido);
+
+                    byte[] respuesta = { 7, (byte)'N', (byte)'0', (byte)'1', (byte)'0', (byte)'0', (byte)'0', (byte)'1', (byte)'0', (byte)'2', 4 };
+                    conexion.Send(respuesta);
+                    // Receive has no timeout of its own, so a reply it misses would hang the test.
+                    Task<byte[]> recibido = Task.Run(() => cliente.Receive(cliente.client));
+                    Assert.True(recibido.Wait(5000));
+                    Assert.Equal(respuesta, recibido.Result);
+                }
+                cliente.cerrar_socket();
+            }
+            finally
+            {
+                equipo.Stop();
+            }
+        }
+
+        [Fact]
+        public void StartClient_con_una_ip_que_no_se_entiende_da_false()
+        {
+            Assert.False(new AsynchronousClient().StartClient(1001, "no es una ip"));
+        }
+    }
+}
