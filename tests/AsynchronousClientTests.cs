@@ -8,7 +8,7 @@ namespace Instalador_de_Certificados.Tests
     public class AsynchronousClientTests
     {
         [Fact]
-        public void envia_una_trama_y_recibe_la_respuesta_que_termina_en_4()
+        public async Task envia_una_trama_y_recibe_la_respuesta_que_termina_en_4()
         {
             TcpListener equipo = new TcpListener(IPAddress.Loopback, 0);
             equipo.Start();
@@ -31,8 +31,8 @@ namespace Instalador_de_Certificados.Tests
                     conexion.Send(respuesta);
                     // Receive has no timeout of its own, so a reply it misses would hang the test.
                     Task<byte[]> recibido = Task.Run(() => cliente.Receive(cliente.client));
-                    Assert.True(recibido.Wait(5000));
-                    Assert.Equal(respuesta, recibido.Result);
+                    Assert.Same(recibido, await Task.WhenAny(recibido, Task.Delay(5000)));
+                    Assert.Equal(respuesta, await recibido);
                 }
                 cliente.cerrar_socket();
             }
