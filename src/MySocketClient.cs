@@ -55,9 +55,9 @@ namespace Instalador_de_Certificados
                     client.Close();
                     return false;
                 }
-                // True means only that the connect finished within the timeout; a refused connect
-                // also completes it, and the error is logged only in ConnectCallback.
-                return true;
+                // A refused connect also finishes within the timeout, so only a connected socket
+                // counts.
+                return client.Connected;
 
             }
             catch (Exception e)
@@ -116,9 +116,9 @@ namespace Instalador_de_Certificados
                 receiveDone.WaitOne();
                 // Reset here so the next Receive waits for its own response.
                 receiveDone.Reset();
-                // The response was decoded as ASCII and is re-encoded as UTF-8, so bytes above
-                // 0x7F come back as '?'.
-                byte[] resu = Encoding.UTF8.GetBytes(response);
+                // The response was decoded as ISO-8859-1, one char per byte, so encoding it the
+                // same way gives the bytes back as they were sent.
+                byte[] resu = Encoding.GetEncoding(28591).GetBytes(response);
                 return resu;
             }
             catch (Exception e)
@@ -144,7 +144,7 @@ namespace Instalador_de_Certificados
                 if (bytesRead > 0)
                 {
                     // There might be more data, so store the data received so far.
-                    state.sb.Append(Encoding.ASCII.GetString(state.buffer, 0, bytesRead));
+                    state.sb.Append(Encoding.GetEncoding(28591).GetString(state.buffer, 0, bytesRead));
 
                     //fin de mensaje cuando se recibe un end of transmission
                     if (state.buffer[bytesRead-1] == 4)

@@ -8,7 +8,7 @@ namespace Instalador_de_Certificados.Tests
     public class AsynchronousClientTests
     {
         [Fact]
-        public async Task envia_una_trama_y_recibe_la_respuesta_que_termina_en_4()
+        public async Task envia_una_trama_y_recibe_la_respuesta_hasta_el_4_con_sus_bytes_intactos()
         {
             TcpListener equipo = new TcpListener(IPAddress.Loopback, 0);
             equipo.Start();
@@ -27,7 +27,7 @@ namespace Instalador_de_Certificados.Tests
                         total += conexion.Receive(leido, total, leido.Length - total, SocketFlags.None);
                     Assert.Equal(trama, leido);
 
-                    byte[] respuesta = { 7, (byte)'N', (byte)'0', (byte)'1', (byte)'0', (byte)'0', (byte)'0', (byte)'1', (byte)'0', (byte)'2', 4 };
+                    byte[] respuesta = { 7, (byte)'N', (byte)'0', (byte)'1', (byte)'0', (byte)'0', (byte)'0', (byte)'1', 0xC3, 0xB3, (byte)'0', (byte)'2', 4 };
                     conexion.Send(respuesta);
                     // Receive has no timeout of its own, so a reply it misses would hang the test.
                     Task<byte[]> recibido = Task.Run(() => cliente.Receive(cliente.client));
@@ -40,6 +40,17 @@ namespace Instalador_de_Certificados.Tests
             {
                 equipo.Stop();
             }
+        }
+
+        [Fact]
+        public void StartClient_a_un_puerto_donde_nadie_escucha_da_false()
+        {
+            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+
+            Assert.False(new AsynchronousClient().StartClient(puerto, "127.0.0.1"));
         }
 
         [Fact]
