@@ -256,9 +256,7 @@ namespace Instalador_de_Certificados
                         HabilitacionIPPuerto(true);
                     }
                     Properties.Settings.Default.IPServer = tbx_ip.Text;
-                    // The port is saved as Int16, so a value over 32767 throws and reaches the
-                    // catch below.
-                    Properties.Settings.Default.Puerto = Convert.ToInt16(tbx_puerto.Text);
+                    Properties.Settings.Default.Puerto = Convert.ToInt32(tbx_puerto.Text);
                     Properties.Settings.Default.Save();
                 }
                 else//Esta funcionando el puerto, era un btn cerrar puerto ... cerrar puerto
@@ -1004,11 +1002,10 @@ namespace Instalador_de_Certificados
                             byte[] archivo;
                             if (mensajeMelvalio.iNumPaqAct == mensajeMelvalio.iLongPaq)//Si es el último paquete ...
                             {
-                                // The last packet holds only the remainder of the byte count; for
-                                // example 1300 bytes give 1300 % 512 = 276 bytes in the last
-                                // packet. If the count is an exact multiple of 512 this gives an
-                                // empty array and nothing more is written.
-                                archivo = new byte[mensajeMelvalio.iLongBytes % (int)DataSize.DATOS_EN_PAQ];
+                                // The last packet holds the rest of the byte count; for example
+                                // 1300 bytes give 1300 - 2 * 512 = 276 bytes in the last packet,
+                                // and 1024 bytes give a full 512.
+                                archivo = new byte[mensajeMelvalio.iLongBytes - (mensajeMelvalio.iNumPaqAct - 1) * (int)DataSize.DATOS_EN_PAQ];
                                 isLast = true;
                             }
                             else
@@ -1773,7 +1770,10 @@ namespace Instalador_de_Certificados
                 if (intentos >= 10)
                 {
                     MessageBox.Show("No hay respuesta del equipo");
-                    habilitar_campos_conectado();
+                    this.Dispatcher.Invoke((Action)(() =>
+                    {
+                        habilitar_campos_conectado();
+                    }));
                     return;
                 }
                
