@@ -111,8 +111,8 @@ namespace Instalador_de_Certificados
                 // Begin receiving the data from the remote device.
                 client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
                                     new AsyncCallback(ReceiveCallback), state);
-                // Blocks with no timeout until a chunk ending in byte 4 arrives; if the peer
-                // closes first, this never returns.
+                // Blocks with no timeout until a chunk ending in byte 4 arrives, or until the
+                // peer closes or the connection fails, which give an empty response.
                 receiveDone.WaitOne();
                 // Reset here so the next Receive waits for its own response.
                 receiveDone.Reset();
@@ -140,7 +140,7 @@ namespace Instalador_de_Certificados
                 // Read data from the remote device.
                 int bytesRead = client.EndReceive(ar);
 
-                // Zero bytes means the peer closed; nothing is signaled in that case.
+                // Zero bytes means the peer closed before byte 4, which counts as no response.
                 if (bytesRead > 0)
                 {
                     // There might be more data, so store the data received so far.
@@ -158,10 +158,17 @@ namespace Instalador_de_Certificados
                                             new AsyncCallback(ReceiveCallback), state);
                     }
                 }
+                else
+                {
+                    response = String.Empty;
+                    receiveDone.Set();
+                }
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                response = String.Empty;
+                receiveDone.Set();
             }
         }
 
@@ -170,8 +177,7 @@ namespace Instalador_de_Certificados
         {
             // Begin sending the data to the remote device.
             client.BeginSend(byteData, 0, byteData.Length, 0, new AsyncCallback(SendCallback), client);
-            // Blocks until SendCallback signals; an exception in EndSend leaves this waiting
-            // forever.
+            // Blocks until SendCallback signals, which it also does when EndSend fails.
             sendDone.WaitOne();
             sendDone.Reset();
         }
@@ -193,6 +199,7 @@ namespace Instalador_de_Certificados
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                sendDone.Set();
             }
         }
     }

@@ -42,6 +42,59 @@ namespace Instalador_de_Certificados.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task Receive_da_un_arreglo_vacio_si_el_equipo_cierra_o_corta_antes_del_4(bool cortar)
+        {
+            TcpListener equipo = new TcpListener(IPAddress.Loopback, 0);
+            equipo.Start();
+            try
+            {
+                AsynchronousClient cliente = new AsynchronousClient();
+                Assert.True(cliente.StartClient(((IPEndPoint)equipo.LocalEndpoint).Port, "127.0.0.1"));
+                Socket conexion = equipo.AcceptSocket();
+                Task<byte[]> recibido = Task.Run(() => cliente.Receive(cliente.client));
+                conexion.Send(new byte[] { 7, (byte)'N', (byte)'0', (byte)'1' });
+                await Task.Delay(300);
+                // A linger of 0 makes Close send a reset instead of an orderly close.
+                if (cortar)
+                    conexion.LingerState = new LingerOption(true, 0);
+                conexion.Close();
+
+                Assert.Same(recibido, await Task.WhenAny(recibido, Task.Delay(5000)));
+                Assert.Empty(await recibido);
+            }
+            finally
+            {
+                equipo.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task Send_vuelve_si_el_equipo_corta_la_conexion_durante_el_envio()
+        {
+            TcpListener equipo = new TcpListener(IPAddress.Loopback, 0);
+            equipo.Start();
+            try
+            {
+                AsynchronousClient cliente = new AsynchronousClient();
+                Assert.True(cliente.StartClient(((IPEndPoint)equipo.LocalEndpoint).Port, "127.0.0.1"));
+                Socket conexion = equipo.AcceptSocket();
+                // The device reads nothing, so a send this large is still pending when it resets.
+                Task enviado = Task.Run(() => cliente.Send(cliente.client, new byte[64 * 1024 * 1024]));
+                await Task.Delay(300);
+                conexion.LingerState = new LingerOption(true, 0);
+                conexion.Close();
+
+                Assert.Same(enviado, await Task.WhenAny(enviado, Task.Delay(5000)));
+            }
+            finally
+            {
+                equipo.Stop();
+            }
+        }
+
         [Fact]
         public void StartClient_a_un_puerto_donde_nadie_escucha_da_false()
         {
