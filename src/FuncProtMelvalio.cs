@@ -30,8 +30,8 @@ namespace Instalador_de_Certificados
 
         /// <summary>
         /// Parses a fixed-width ASCII decimal field. On any failure (short buffer, non-digits,
-        /// overflow) it returns 0 and leaves posicion unchanged, so every later field in the same
-        /// record is read from the wrong offset.
+        /// overflow) it returns 0 and still advances posicion past the field, so the later fields
+        /// of the same record are read from their own offsets.
         /// </summary>
         public static int leer_int(byte[] bBuffRecep, ref int posicion, int cant_caracteres)
         {
@@ -48,6 +48,7 @@ namespace Instalador_de_Certificados
             }
             catch
             {
+                posicion = posicion + cant_caracteres;
                 return 0;
             }
             

@@ -18,16 +18,16 @@ namespace Instalador_de_Certificados.Tests
         }
 
         [Fact]
-        public void leer_int_lee_el_campo_y_en_un_campo_sin_digitos_da_0_sin_mover_el_indice()
+        public void leer_int_lee_el_campo_y_un_campo_sin_digitos_da_0_y_lo_salta()
         {
-            byte[] buffer = Encoding.ASCII.GetBytes("0042AB12");
+            byte[] buffer = Encoding.ASCII.GetBytes("0042AB120007");
             int indice = 0;
 
             Assert.Equal(42, FuncProtMelvalio.leer_int(buffer, ref indice, 4));
             Assert.Equal(4, indice);
 
             Assert.Equal(0, FuncProtMelvalio.leer_int(buffer, ref indice, 4));
-            Assert.Equal(4, indice);
+            Assert.Equal(7, FuncProtMelvalio.leer_int(buffer, ref indice, 4));
         }
 
         [Fact]
