@@ -68,13 +68,20 @@ namespace Instalador_de_Certificados
         }
 
         /// <summary>
-        /// Throws if StartClient was never called or the socket is already closed.
+        /// Throws if StartClient was never called or the socket is already closed; a socket that
+        /// never connected is still closed before Shutdown's error is thrown.
         /// </summary>
         public void cerrar_socket()
         {            
             // Release the socket.
+            try
+            {
                 client.Shutdown(SocketShutdown.Both);
+            }
+            finally
+            {
                 client.Close(); 
+            }
         }
 
         private static void ConnectCallback(IAsyncResult ar)
