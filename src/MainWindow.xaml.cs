@@ -64,18 +64,25 @@ namespace Instalador_de_Certificados
                         }));
                 FileStream fs = new FileStream(directorio, FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs);
-                // BinaryReader.Read gives -1 at the end of the file, so each byte is stored until
-                // then.
-                while (i != -1)
+                try
                 {
-                    i = br.Read();
-                    if (i != -1)
+                    // FileStream.ReadByte gives each byte as it is and -1 at the end of the file,
+                    // so each byte is stored until then.
+                    while (i != -1)
                     {
-                        this.archivo[j++] = Convert.ToByte(i);
+                        i = fs.ReadByte();
+                        if (i != -1)
+                        {
+                            this.archivo[j++] = Convert.ToByte(i);
+                        }
                     }
                 }
-                br.Close();
-                fs.Close();
+                finally
+                {
+                    // The file is closed even when it is larger than the buffer or a read throws.
+                    br.Close();
+                    fs.Close();
+                }
 
                 this.Dispatcher.Invoke((Action)(() =>
                         {
@@ -1025,6 +1032,7 @@ namespace Instalador_de_Certificados
                             catch
                             {
                                 MessageBox.Show("Error de escritura de archivo");
+                                return -1;
                             }
 
                             //Esto es para el caso en el que el equipo manda un paquete de reporte... --Se cierra el archivo temporal
@@ -1424,7 +1432,7 @@ namespace Instalador_de_Certificados
                 flag = false;
                 recibido = 0;
                 //Espera 
-                timeOutTimer.Start();
+                timeOutTimer.Restart();
                 do
                 {
                     if (serialPort1.BytesToRead > 0)
