@@ -63,7 +63,6 @@ namespace Instalador_de_Certificados
                             set_barra("Cargando Archivo...", 0);
                         }));
                 FileStream fs = new FileStream(directorio, FileMode.Open, FileAccess.Read);
-                BinaryReader br = new BinaryReader(fs);
                 try
                 {
                     // FileStream.ReadByte gives each byte as it is and -1 at the end of the file,
@@ -80,7 +79,6 @@ namespace Instalador_de_Certificados
                 finally
                 {
                     // The file is closed even when it is larger than the buffer or a read throws.
-                    br.Close();
                     fs.Close();
                 }
 
