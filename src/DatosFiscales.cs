@@ -87,8 +87,8 @@ namespace Instalador_de_Certificados
             // Here the 'no' value is '0', not 'N'.
             isDocOpen = !(FuncProtMelvalio.leer_char(rawData, ref index) == '0');
             isClosed = !(FuncProtMelvalio.leer_char(rawData, ref index) == 'N');
-            // Integer fields that fail to parse read as 0 without advancing, which shifts all
-            // later fields.
+            // Integer fields that fail to parse read as 0 and are still skipped, so the later
+            // fields keep their offsets.
             iZRest = FuncProtMelvalio.leer_int(rawData, ref index, 5);
             iUltNumTF = FuncProtMelvalio.leer_int(rawData, ref index, 8);
             iUltNumTNC = FuncProtMelvalio.leer_int(rawData, ref index, 8);
