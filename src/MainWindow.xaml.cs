@@ -116,7 +116,7 @@ namespace Instalador_de_Certificados
 
         }
         private bool primera_vez_tcp = true;//esto es para que la primera vezno busque datos en el puerto ... estupidez detestable
-        public char letrea_modelo = 'N';
+        public char letra_modelo = 'N';
         public MainWindow()
         {
 
@@ -167,7 +167,7 @@ namespace Instalador_de_Certificados
             else
                 flush_serial_port(serialPort1);
 
-            enviar_datos_prot_melvalio(letrea_modelo, 1, 1, dataByte);
+            enviar_datos_prot_melvalio(letra_modelo, 1, 1, dataByte);
             if (esperar_rta_ok())
                 return true;
             else
@@ -449,7 +449,7 @@ namespace Instalador_de_Certificados
             }
 
             //Esto comprueba el código del modelo
-            if (rta[i++] != letrea_modelo)
+            if (rta[i++] != letra_modelo)
             {
                 return res;
             }
@@ -558,7 +558,7 @@ namespace Instalador_de_Certificados
             {
                 buff[puntero++] = 0;
             }
-            res = enviar_datos_prot_melvalio(letrea_modelo, 1, 9100, buff);
+            res = enviar_datos_prot_melvalio(letra_modelo, 1, 9100, buff);
             if (!res)
                 return res;
             Console.WriteLine("Encabezado enviado\n");
@@ -583,7 +583,7 @@ namespace Instalador_de_Certificados
                 // header; the data goes after the five-digit packet number.
                 Array.Copy(archivo, (paquete_actual - 1) * 512, buff, puntero, 512);
 
-                res = enviar_datos_prot_melvalio(letrea_modelo, 1, 9100, buff);
+                res = enviar_datos_prot_melvalio(letra_modelo, 1, 9100, buff);
                 if (!res)
                 {
                     return res;
@@ -620,7 +620,7 @@ namespace Instalador_de_Certificados
                 // packet are not sent again; the 5 skips the packet number at the start.
                 for (i = (tam_arch % 512) + 5; i < buff.Length; i++)
                     buff[i] = 0;
-                res = enviar_datos_prot_melvalio(letrea_modelo, 1, 9100, buff);
+                res = enviar_datos_prot_melvalio(letra_modelo, 1, 9100, buff);
                 if (!res)
                 {
                     return res;
@@ -897,7 +897,7 @@ namespace Instalador_de_Certificados
                     if (i >= cns)
                         return -1;
 
-                if (rta[i++] != letrea_modelo)
+                if (rta[i++] != letra_modelo)
                 {
                     return -1;
                 }
@@ -1166,7 +1166,7 @@ namespace Instalador_de_Certificados
 
 
             }
-            if (rta[j++] != letrea_modelo)
+            if (rta[j++] != letra_modelo)
             {
                 return false;
             }
@@ -1254,7 +1254,7 @@ namespace Instalador_de_Certificados
                 while (rta[j++] != 7);
 
             }
-            if (rta[j++] != letrea_modelo)
+            if (rta[j++] != letra_modelo)
             {
                 return null;
             }
@@ -1336,7 +1336,7 @@ namespace Instalador_de_Certificados
         {
             RtaCmd rta;
             String sMensaje;
-            enviar_datos_prot_melvalio(letrea_modelo, 1, 1526, new byte[0]);
+            enviar_datos_prot_melvalio(letra_modelo, 1, 1526, new byte[0]);
 
             rta = esperar_rta_generica(serialPort1,cliente,isStarted);
             if (rta.isErr())
@@ -1360,7 +1360,7 @@ namespace Instalador_de_Certificados
             // Type 7 asks for the recommended date for the totals report and type 8 for the CTD
             // report; both use command 9120.
             FuncProtMelvalio.agregar_numero_ascii(buff, ref puntero, 2, 7);
-            enviar_datos_prot_melvalio(letrea_modelo, 1, 9120, buff);
+            enviar_datos_prot_melvalio(letra_modelo, 1, 9120, buff);
 
             date = esperar_rta_fecha(ref iZrec);
             sMensaje += "Fecha recomendada para Reporte Resumen de Totales: ";
@@ -1375,7 +1375,7 @@ namespace Instalador_de_Certificados
             puntero = 0;
 
             FuncProtMelvalio.agregar_numero_ascii(buff, ref puntero, 2, 8);
-            enviar_datos_prot_melvalio(letrea_modelo, 1, 9120, buff);
+            enviar_datos_prot_melvalio(letra_modelo, 1, 9120, buff);
             date = esperar_rta_fecha(ref iZrec);
 
             sMensaje += "Fecha recomendada reporte CTD: ";
@@ -1485,7 +1485,7 @@ namespace Instalador_de_Certificados
             }
 
             // Unlike the other readers this one checks for the letter N itself and not
-            // letrea_modelo.
+            // letra_modelo.
             if (rta[j++] != 'N')
             {
                 return rtaAux;
@@ -1550,7 +1550,7 @@ namespace Instalador_de_Certificados
                     flush_serial_port(serialPort1);
 
                 data = armar_pedido((int)tipo, 0, rango);
-                enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
+                enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
 
                 this.Dispatcher.Invoke((Action)(() =>
                 {
@@ -1660,7 +1660,7 @@ namespace Instalador_de_Certificados
                             // Status 77 means the start value is wrong, so the recommended date
                             // and Z for this type are asked for and shown.
                             FuncProtMelvalio.agregar_numero_ascii(buff, ref punteroFecha, 2, (int)tipo);
-                            enviar_datos_prot_melvalio(letrea_modelo, 1, 9120, buff);
+                            enviar_datos_prot_melvalio(letra_modelo, 1, 9120, buff);
 
                             DateTime? date = esperar_rta_fecha(ref i2);
                             if (date != null)
@@ -1749,7 +1749,7 @@ namespace Instalador_de_Certificados
                 {
 
                     data = armar_pedido((int)tipo, 0, rango);
-                    enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
+                    enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
 
                     iNumPaqAux = 0;
                     i = espera_rta_recep_arch(ref iNumPaqAux, (int)tipo, directorio_destino, usarBuffer);
@@ -1789,7 +1789,7 @@ namespace Instalador_de_Certificados
                 if (usarBuffer)
                 {
                     data = armar_pedido((int)tipo, mensajeMelvalio.iNumPaqAct, rango);                    
-                    enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
+                    enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
                     paquetes_recibidos++;
 
                 }
@@ -1801,7 +1801,7 @@ namespace Instalador_de_Certificados
                     if (!usarBuffer)
                     {
                         data = armar_pedido((int)tipo, mensajeMelvalio.iNumPaqAct, rango);
-                        enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
+                        enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
                         paquetes_recibidos = mensajeMelvalio.iNumPaqAct;
                     }
                     this.Dispatcher.Invoke((Action)(() =>
@@ -1907,13 +1907,13 @@ namespace Instalador_de_Certificados
                 }
                 // The closing frame is sent three times and no reply is read, so each send does
                 // not depend on the device having answered the one before.
-                enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
+                enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
                 // The output file is closed here so the next report of the loop opens a new one
                 // from its own packet 0.
                 writer.Close();
                 stream.Close();
-                enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
-                enviar_datos_prot_melvalio(letrea_modelo, 1, cmd, data);
+                enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
+                enviar_datos_prot_melvalio(letra_modelo, 1, cmd, data);
 
                 this.Dispatcher.Invoke((Action)(() =>
                 {
