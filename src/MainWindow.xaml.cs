@@ -667,7 +667,7 @@ namespace Instalador_de_Certificados
             }
             return isRep;
         }
-        private bool isReporteaAlmacenado(int iTipo)
+        private bool isReporteAlmacenado(int iTipo)
         {
             bool isRep = false;
 
@@ -722,7 +722,7 @@ namespace Instalador_de_Certificados
             // reports 24 (5-digit number, 2-digit type and 16 bytes of range), and other types 7.
             if (isReporte(tipo))
             {
-                if (isReporteaAlmacenado(tipo))
+                if (isReporteAlmacenado(tipo))
                 {
                     buffer = new byte[12];
                 }
@@ -735,7 +735,7 @@ namespace Instalador_de_Certificados
             {
                 buffer = new byte[7];
             }
-            if (isReporteaAlmacenado(tipo))
+            if (isReporteAlmacenado(tipo))
             {
                 FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 10, numer_paquete);
                 // Type 17 gets mode 1 and other stored types mode 2, matching the closing frame in
@@ -1653,7 +1653,7 @@ namespace Instalador_de_Certificados
                         {
 
                             int punteroFecha = 0;
-                            int i2 = 0;
+                            int iZrec = 0;
                             byte[] buff = new byte[2];
 
 
@@ -1662,10 +1662,10 @@ namespace Instalador_de_Certificados
                             FuncProtMelvalio.agregar_numero_ascii(buff, ref punteroFecha, 2, (int)tipo);
                             enviar_datos_prot_melvalio(letra_modelo, 1, 9120, buff);
 
-                            DateTime? date = esperar_rta_fecha(ref i2);
+                            DateTime? date = esperar_rta_fecha(ref iZrec);
                             if (date != null)
                             {
-                                MessageBox.Show("Valor de Fecha/Z \"desde\" Incorrecto, el recomendada es: " + date.Value.ToString("dd/MM/yyyy") + ", Z Recomendado: " + i2);
+                                MessageBox.Show("Valor de Fecha/Z \"desde\" Incorrecto, el recomendada es: " + date.Value.ToString("dd/MM/yyyy") + ", Z Recomendado: " + iZrec);
                             }
                             else
                             {
