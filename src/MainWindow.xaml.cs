@@ -314,7 +314,7 @@ namespace Instalador_de_Certificados
 
                         // The download runs on its own thread so the window stays live; that
                         // thread updates controls only through Dispatcher.Invoke.
-                        this.ThreadExtraer = new Thread(() => this.proceso_extraer(tipoaux, directorio_destino, rango, ((bool?)false)));
+                        this.ThreadExtraer = new Thread(() => this.proceso_extraer(tipoaux, directorio_destino, rango, false));
                         ThreadExtraer.Start();
                         set_btn_extraer_cancel(true);
                     }
@@ -755,13 +755,13 @@ namespace Instalador_de_Certificados
 
                     // Each date goes out as two digits of day, two of month and four of year,
                     // first the start then the end of the range.
-                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, Convert.ToInt16(rango.date_desde.Day));
-                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, Convert.ToInt16(rango.date_desde.Month));
-                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 4, Convert.ToInt16(rango.date_desde.Year));
+                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, rango.date_desde.Day);
+                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, rango.date_desde.Month);
+                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 4, rango.date_desde.Year);
 
-                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, Convert.ToInt16(rango.date_hasta.Day));
-                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, Convert.ToInt16(rango.date_hasta.Month));
-                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 4, Convert.ToInt16(rango.date_hasta.Year));
+                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, rango.date_hasta.Day);
+                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, rango.date_hasta.Month);
+                    FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 4, rango.date_hasta.Year);
                 }
                 else if (isReporteZ(tipo))
                 {
@@ -1304,7 +1304,7 @@ namespace Instalador_de_Certificados
             }
             if (!wake_up_prot())
                 return false;
-            buffer[i++] = Convert.ToByte(2);
+            buffer[i++] = 2;
             buffer[i++] = Convert.ToByte(cCodMod);
             FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 2, cNumEquip);
             FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 4, iCmd);
@@ -1315,7 +1315,7 @@ namespace Instalador_de_Certificados
             byte[] arreglo = FuncProtMelvalio.calcular_cksm(buffer);
             buffer[i++] = arreglo[0];
             buffer[i++] = arreglo[1];
-            buffer[i++] = Convert.ToByte(4);
+            buffer[i++] = 4;
             try
             {
                 if (isStarted)
