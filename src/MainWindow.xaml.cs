@@ -197,8 +197,7 @@ namespace Instalador_de_Certificados
             {
                 if (clt.client.Poll(1000000, SelectMode.SelectRead))//si hay algo que leer
                 {
-                    byte[] data;
-                    data = clt.Receive(clt.client); ;
+                    clt.Receive(clt.client);
                 }
             }
             else
@@ -1874,7 +1873,6 @@ namespace Instalador_de_Certificados
                 //finalizar comunicacion
                 data = new Byte[517];
                 int puntero = 0;
-                puntero = 0;
                 if ((tipo == TipoArchivo.REPORTE_ALMACENADO) || (tipo == TipoArchivo.REPORTE_ALMACENADO_FAST)) // 9210 -NuevoComando de Extracción de reportes Almacenados 
                 {
 

@@ -125,8 +125,7 @@ namespace Instalador_de_Certificados
                 receiveDone.Reset();
                 // The response was decoded as ISO-8859-1, one char per byte, so encoding it the
                 // same way gives the bytes back as they were sent.
-                byte[] resu = Encoding.GetEncoding(28591).GetBytes(response);
-                return resu;
+                return Encoding.GetEncoding(28591).GetBytes(response);
             }
             catch (Exception e)
             {
