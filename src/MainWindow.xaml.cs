@@ -540,8 +540,8 @@ namespace Instalador_de_Certificados
             paquete_actual = 0;
             // The file is cut into 512-byte packets, rounding up; for example 1300 bytes give 2
             // full packets and a third of 276 bytes, so cantidad_paquetes is 3.
-            cantidad_paquetes = tam_arch / 512;
-            if (tam_arch % 512 != 0)
+            cantidad_paquetes = tam_arch / (int)DataSize.DATOS_EN_PAQ;
+            if (tam_arch % (int)DataSize.DATOS_EN_PAQ != 0)
                 cantidad_paquetes++;
 
 
@@ -571,7 +571,7 @@ namespace Instalador_de_Certificados
 
             paquete_actual++;
             //Envía los paqueted de 512, a excepción del último
-            while (((paquete_actual < cantidad_paquetes) || (paquete_actual <= cantidad_paquetes && tam_arch % 512 == 0)))
+            while (((paquete_actual < cantidad_paquetes) || (paquete_actual <= cantidad_paquetes && tam_arch % (int)DataSize.DATOS_EN_PAQ == 0)))
 
             {
                 puntero = 0;
@@ -580,7 +580,7 @@ namespace Instalador_de_Certificados
                 
                 // Packet n carries bytes (n - 1) * 512 to n * 512 - 1, since packet 0 was the
                 // header; the data goes after the five-digit packet number.
-                Array.Copy(archivo, (paquete_actual - 1) * 512, buff, puntero, 512);
+                Array.Copy(archivo, (paquete_actual - 1) * (int)DataSize.DATOS_EN_PAQ, buff, puntero, (int)DataSize.DATOS_EN_PAQ);
 
                 res = enviar_datos_prot_melvalio(letra_modelo, 1, 9100, buff);
                 if (!res)
@@ -609,15 +609,15 @@ namespace Instalador_de_Certificados
             }
             
             //Envía el último paquete
-            if (tam_arch % 512 != 0)
+            if (tam_arch % (int)DataSize.DATOS_EN_PAQ != 0)
             {
                 puntero = 0;
                 Console.WriteLine("Enviando paquete n° " + paquete_actual + "\n");
                 FuncProtMelvalio.agregar_numero_ascii(buff, ref puntero, 5, paquete_actual);
-                Array.Copy(archivo, (paquete_actual - 1) * 512, buff, puntero, tam_arch % 512);
+                Array.Copy(archivo, (paquete_actual - 1) * (int)DataSize.DATOS_EN_PAQ, buff, puntero, tam_arch % (int)DataSize.DATOS_EN_PAQ);
                 // The tail after the last data bytes is zeroed so that bytes from the previous
                 // packet are not sent again; the 5 skips the packet number at the start.
-                for (i = (tam_arch % 512) + 5; i < buff.Length; i++)
+                for (i = (tam_arch % (int)DataSize.DATOS_EN_PAQ) + 5; i < buff.Length; i++)
                     buff[i] = 0;
                 res = enviar_datos_prot_melvalio(letra_modelo, 1, 9100, buff);
                 if (!res)
@@ -739,7 +739,7 @@ namespace Instalador_de_Certificados
                 FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 10, numer_paquete);
                 // Type 17 gets mode 1 and other stored types mode 2, matching the closing frame in
                 // proceso_extraer.
-                if (tipo == 17)
+                if (tipo == (int)TipoArchivo.REPORTE_ALMACENADO)
                     FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 1, 1);
                 else
                     FuncProtMelvalio.agregar_numero_ascii(buffer, ref i, 1, 2);
